@@ -94,7 +94,9 @@ namespace zkemkeeper
             {
                 var memory = Load();
                 if (memory == null || !change(memory)) return false;
-                File.WriteAllText(_path!, JsonSerializer.Serialize(memory, Json));
+                // Replaced whole, so that a reader never sees a half-written file.
+                File.WriteAllText(_path + ".new", JsonSerializer.Serialize(memory, Json));
+                File.Replace(_path + ".new", _path!, null);
                 return true;
             }
         }
