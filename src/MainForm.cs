@@ -443,14 +443,14 @@ namespace ZkSyncAgent
         }
 
         /// <summary>
-        /// After confirmation, overwrites the stored attendance records with an empty list.
+        /// After confirmation, empties the store of attendance records.
         /// </summary>
         private void BtnClearHistory_Click(object sender, EventArgs e)
         {
             if (MessageBox.Show("Are you sure you want to clear the attendance history?", "Confirm", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 var storage = new StorageService();
-                storage.SaveLogs(new List<AttendanceLog>()); // Clear
+                storage.ClearLogs();
             }
         }
 
