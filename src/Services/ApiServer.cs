@@ -143,7 +143,9 @@ namespace ZkSyncAgent.Services
             {
                 if (path == "/api/status")
                 {
-                    response = new { connected = true, device_ip = "192.168.1.201" };
+                    // The address is the first configured device's, the one AgentClient reports.
+                    var devices = _configService.CurrentConfig.Devices;
+                    response = new { connected = _deviceManager.IsConnected, device_ip = devices.Count > 0 ? devices[0].IpAddress : "" };
                     statusCode = 200;
                 }
                 else if (path == "/api/users")
@@ -177,11 +179,12 @@ namespace ZkSyncAgent.Services
                     if (!string.IsNullOrEmpty(ip))
                     {
                         // Invoke blocks this request until Connect returns on the UI thread. The
-                        // reply reports success without checking the outcome of Connect.
+                        // reply reports the outcome of Connect.
+                        bool connected = false;
                         _uiControl.Invoke(new Action(() => {
-                            _deviceManager.Connect(ip, port);
+                            connected = _deviceManager.Connect(ip, port);
                         }));
-                        response = new { success = true, target = $"{ip}:{port}" };
+                        response = new { success = connected, target = $"{ip}:{port}" };
                         statusCode = 200;
                     }
                     else
