@@ -116,7 +116,7 @@ namespace ZkSyncAgent.Services
 
                 // Each log becomes an entry whose timestamp uses 24-hour time with no zone, so a
                 // punch at 2:05:09 PM is sent with the time part 14:05:09. The status and
-                // verify_mode fields carry the same fixed values for every entry.
+                // verify_mode fields carry the punch's InOutMode and VerifyMode.
                 var payload = new
                 {
                     device_ip = deviceIp,
@@ -124,8 +124,8 @@ namespace ZkSyncAgent.Services
                     {
                         user_id = log.EnrollNumber,
                         timestamp = log.Time.ToString("yyyy-MM-dd HH:mm:ss"),
-                        status = 0,
-                        verify_mode = 1
+                        status = log.InOutMode,
+                        verify_mode = log.VerifyMode
                     })
                 };
 
