@@ -282,10 +282,12 @@ namespace ZkSyncAgent.Services
                                 if (action != null)
                                 {
                                     string res = ExecuteCommandOnDevice(action);
-                                    // A result counts as failed only when it starts with "Failed"
-                                    // or is one of the two connection messages. Any other text,
-                                    // such as "No templates found", is reported as completed.
-                                    if (res.StartsWith("Failed") || res == "Device not connected" || res == "Could not connect")
+                                    // A result counts as failed when it tells of a failure
+                                    // anywhere in its text, such as "Voice Test Failed" or
+                                    // "Upload failed", or is one of the connection messages. Any
+                                    // other text, such as "No templates found", is reported as
+                                    // completed.
+                                    if (res.IndexOf("fail", StringComparison.OrdinalIgnoreCase) >= 0 || res == "Device not connected" || res == "Could not connect" || res == "No devices configured")
                                     {
                                         success = false;
                                         resultMsg = res;
