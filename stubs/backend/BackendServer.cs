@@ -82,7 +82,7 @@ namespace BackendStandIn
                 {
                     var sent = body.Length > 0 ? JsonNode.Parse(body) : null;
                     (status, reply) = Route(req.HttpMethod + " " + route, sent, data);
-                    if (req.HttpMethod == "POST" && status == 200) File.WriteAllText(_dataFile, data.ToJsonString(new() { WriteIndented = true }));
+                    if (req.HttpMethod == "POST" && status == 200) Save(_dataFile, data.ToJsonString(new() { WriteIndented = true }));
                 }
             }
             Console.WriteLine($"{req.HttpMethod} {req.Url.AbsolutePath} -> {status}");
@@ -143,6 +143,13 @@ namespace BackendStandIn
                 default:
                     return (404, new JsonObject { ["message"] = "Not found" });
             }
+        }
+
+        /// <summary>Replaces the file whole, so that a reader never sees it half-written.</summary>
+        public static void Save(string file, string json)
+        {
+            File.WriteAllText(file + ".new", json);
+            File.Replace(file + ".new", file, null);
         }
 
         private static bool SameFinger(JsonNode? a, JsonNode? b)
