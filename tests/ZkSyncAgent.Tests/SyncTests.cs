@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using BackendStandIn;
 using Xunit;
 using ZkSyncAgent.Models;
 using ZkSyncAgent.Services;
@@ -92,7 +93,7 @@ namespace ZkSyncAgent.Tests
             Eventually(() => Results(backend).Count == 1);
             Assert.Equal(("failed", "No devices configured"), Results(backend)["voice_test"]);
 
-            File.WriteAllText("backend.json", "{\"api_key\":\"agent-key\"," + OneDevice.Replace("4370", "4999") + "," + Commands("sync_time") + "}");
+            BackendServer.Save("backend.json", "{\"api_key\":\"agent-key\"," + OneDevice.Replace("4370", "4999") + "," + Commands("sync_time") + "}");
             Eventually(() => Results(backend).Count == 1 && Results(backend).ContainsKey("sync_time"));
             Assert.Equal(("failed", "Could not connect"), Results(backend)["sync_time"]);
         }
