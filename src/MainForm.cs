@@ -208,11 +208,12 @@ namespace ZkSyncAgent
             // list.
             btnSyncConfig.Click += async (s, e) => await SyncConfigAsync();
 
-            var btnClearStats = new Button { Text = "Clear Stats", Location = new System.Drawing.Point(640, 70), Width = 150, Height = 30 };
+            var btnClearStats = new Button { Text = "Clear Stats", Location = new System.Drawing.Point(480, 30), Width = 150, Height = 30 };
             // Resets only the attendance card; the users card keeps its value.
             btnClearStats.Click += (s, e) => { _lblStatsLogs.Text = "0"; };
 
-            grpStats.Controls.AddRange(new Control[] { btnSyncConfig, btnClearStats });
+            // In the Sync Actions group: in the statistics group the fourth card would cover them.
+            grpSync.Controls.AddRange(new Control[] { btnSyncConfig, btnClearStats });
             
             // Docked to the bottom of the panel; UpdateApiLabel sets its text and colour after the
             // API server has been started.
