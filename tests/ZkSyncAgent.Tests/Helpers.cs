@@ -188,10 +188,12 @@ namespace ZkSyncAgent.Tests
         private static IEnumerable<Control> All(Control parent)
             => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-        /// <summary>Shows the button's tab and clicks it; waits for the handler unless it opens a dialog.</summary>
+        /// <summary>Shows the button's tab and clicks it, as a user can; waits for the handler unless it opens a dialog.</summary>
         public void Click(string text, bool wait = true)
         {
             var button = Find<Button>(b => b.Text == text);
+            // Controls earlier in the parent's list lie above it, and a user can't click through them.
+            Assert.False(Run(() => button.Parent.Controls.Cast<Control>().TakeWhile(c => c != button).Any(c => c.Bounds.IntersectsWith(button.Bounds))), $"\"{text}\" is covered");
             Action click = () =>
             {
                 for (Control? c = button; c != null; c = c.Parent)
