@@ -73,6 +73,8 @@ namespace ZkSyncAgent.Tests
             Assert.Equal(("failed", "Unknown Command"), results["dance"]);
             Assert.Equal(("completed", "Sync Triggered"), results["force_sync"]);
 
+            // force_sync's data sync, which disables the terminal while it reads, is over.
+            Eventually(() => w.LogLines.Any(l => l.EndsWith("No new logs for 127.0.0.1")));
             var terminal = ReadTerminal();
             Assert.Equal(new[] { ("1", 0), ("2", 0), ("3", 0) }, terminal.Users.Select(u => (u.EnrollNumber, u.Privilege)));
             Assert.Equal(new[] { ("1", 3, "T1"), ("3", 6, "T3") }, terminal.Templates.Select(t => (t.EnrollNumber, t.FingerIndex, t.Data)).OrderBy(t => t.Item1));
@@ -81,7 +83,6 @@ namespace ZkSyncAgent.Tests
             Assert.InRange(terminal.Clock, DateTime.Now.AddMinutes(-1), DateTime.Now);
             Assert.Contains(backend.Data.GetProperty("templates").EnumerateArray(), t => t.GetProperty("user_id").GetString() == "1" && t.GetProperty("template_data").GetString() == "T1");
             Assert.Equal("127.0.0.1", Assert.Single(new ConfigService().CurrentConfig.Devices).IpAddress);
-            Eventually(() => w.LogLines.Any(l => l.EndsWith("No new logs for 127.0.0.1")));
         }
 
         [Fact]
