@@ -32,8 +32,8 @@ namespace ZkSyncAgent.Services
         public ZkDeviceManager()
         {
             // Use dynamic to avoid explicit interop assembly references
-            // ProgID often used by ZKTeco SDKs; a .NET class of that name is taken first, where there is no COM
-            Type type = Type.GetType("zkemkeeper.ZKEM, zkemkeeper") ?? Type.GetTypeFromProgID("zkemkeeper.ZKEM");
+            // ProgID often used by ZKTeco SDKs; Mono has no COM, so there a .NET class of that name stands in
+            Type type = Type.GetType("Mono.Runtime") != null ? Type.GetType("zkemkeeper.ZKEM, zkemkeeper") : Type.GetTypeFromProgID("zkemkeeper.ZKEM");
             // GetTypeFromProgID returns null when the ProgID is not registered, so construction
             // fails at once instead of yielding a manager that can never connect.
             if (type == null)
