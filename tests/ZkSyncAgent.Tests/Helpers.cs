@@ -63,7 +63,7 @@ namespace ZkSyncAgent.Tests
         }
 
         /// <summary>A terminal file for the stand-in: two users, one template and three punches.</summary>
-        protected static TerminalMemory Terminal(int port = 4370)
+        protected static TerminalMemory Terminal()
         {
             var memory = new TerminalMemory
             {
@@ -82,15 +82,12 @@ namespace ZkSyncAgent.Tests
                 Clock = new DateTime(2026, 12, 18, 7, 30, 15),
                 Info = { ["Firmware"] = "Ver 6.60", ["SerialNumber"] = "SN1" }
             };
-            SaveTerminal(memory, port);
+            File.WriteAllText($"zkdevice-{TerminalIp}-4370.json", JsonSerializer.Serialize(memory));
             return memory;
         }
 
-        protected static void SaveTerminal(TerminalMemory memory, int port = 4370)
-            => File.WriteAllText($"zkdevice-{TerminalIp}-{port}.json", JsonSerializer.Serialize(memory));
-
-        protected static TerminalMemory ReadTerminal(int port = 4370)
-            => JsonSerializer.Deserialize<TerminalMemory>(File.ReadAllText($"zkdevice-{TerminalIp}-{port}.json"))!;
+        protected static TerminalMemory ReadTerminal()
+            => JsonSerializer.Deserialize<TerminalMemory>(File.ReadAllText($"zkdevice-{TerminalIp}-4370.json"))!;
 
         protected static AppSettings Settings(bool autoSync = false, string backendUrl = "http://127.0.0.1:9", params DeviceConfig[] devices)
         {
