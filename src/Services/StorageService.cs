@@ -20,8 +20,9 @@ namespace ZkSyncAgent.Services
             try
             {
                 // GetLogs returns an already deduplicated list, so the key set below starts with
-                // no collisions.
-                var existingLogs = GetLogs();
+                // no collisions. A file it can't read throws here, and is kept rather than
+                // overwritten with the new punches alone.
+                var existingLogs = GetLogs(throwOnReadError: true);
                  // Create a set of existing keys for fast lookup (EnrollNumber + Time)
                 var existingKeys = new HashSet<string>(existingLogs.Select(l => $"{l.EnrollNumber}-{l.Time.Ticks}"));
 
@@ -71,7 +72,7 @@ namespace ZkSyncAgent.Services
             }
         }
 
-        public List<AttendanceLog> GetLogs()
+        public List<AttendanceLog> GetLogs(bool throwOnReadError = false)
         {
             try
             {
@@ -98,9 +99,11 @@ namespace ZkSyncAgent.Services
             }
             catch (Exception ex)
             {
+                if (throwOnReadError) throw;
                 Console.WriteLine($"Error reading logs: {ex.Message}");
             }
-            // A missing file, bad JSON or a read error all produce an empty list.
+            // A missing file gives an empty list; so do bad JSON and a read error, unless the
+            // caller asked for them to throw.
             return new List<AttendanceLog>();
         }
 

@@ -119,43 +119,48 @@ namespace ZkSyncAgent.Services
             // Disable device to prevent user interference
             _zkem.EnableDevice(1, false);
 
-            // ReadGeneralLogData fills the buffer, SSR_GetGeneralLogData then acts as a cursor
-            if (_zkem.ReadGeneralLogData(1))
+            try
             {
-                // Both this branch and the else branch fall through to EnableDevice(1, true), so
-                // the device is re-enabled whether or not the read succeeded.
-                try
+                // ReadGeneralLogData fills the buffer, SSR_GetGeneralLogData then acts as a cursor
+                if (_zkem.ReadGeneralLogData(1))
                 {
-                    // The loop stops when the call returns false. An exception from the SDK, or
-                    // from DateTime on out-of-range fields, also ends it, and the records added so
-                    // far are still returned.
-                    while (_zkem.SSR_GetGeneralLogData(1, out tmpEnrollNumber, out verifyMode, out inOutMode, out year, out month, out day, out hour, out minute, out second, ref workCode))
+                    // The finally below re-enables the device whether the read succeeded, failed or
+                    // threw.
+                    try
                     {
-                        logs.Add(new AttendanceLog
+                        // The loop stops when the call returns false. An exception from the SDK, or
+                        // from DateTime on out-of-range fields, also ends it, and the records added so
+                        // far are still returned.
+                        while (_zkem.SSR_GetGeneralLogData(1, out tmpEnrollNumber, out verifyMode, out inOutMode, out year, out month, out day, out hour, out minute, out second, ref workCode))
                         {
-                            EnrollNumber = tmpEnrollNumber,
-                            VerifyMode = verifyMode,
-                            InOutMode = inOutMode,
-                            Time = new DateTime(year, month, day, hour, minute, second),
-                            WorkCode = workCode
-                        });
+                            logs.Add(new AttendanceLog
+                            {
+                                EnrollNumber = tmpEnrollNumber,
+                                VerifyMode = verifyMode,
+                                InOutMode = inOutMode,
+                                Time = new DateTime(year, month, day, hour, minute, second),
+                                WorkCode = workCode
+                            });
+                        }
+                    }
+                    catch
+                    {
+                        Console.WriteLine("SSR_GetGeneralLogData failed or finished.");
                     }
                 }
-                catch
+                else 
                 {
-                    Console.WriteLine("SSR_GetGeneralLogData failed or finished.");
+                     // A false ReadGeneralLogData yields an empty list; the error code is only logged.
+                     int err = 0;
+                     _zkem.GetLastError(ref err);
+                     Console.WriteLine($"ReadGeneralLogData failed. Log might be empty or error: {err}");
                 }
             }
-            else 
+            finally
             {
-                 // A false ReadGeneralLogData yields an empty list; the error code is only logged.
-                 int err = 0;
-                 _zkem.GetLastError(ref err);
-                 Console.WriteLine($"ReadGeneralLogData failed. Log might be empty or error: {err}");
+                // Re-enable device
+                _zkem.EnableDevice(1, true);
             }
-
-            // Re-enable device
-            _zkem.EnableDevice(1, true);
             
             Console.WriteLine($"Downloaded {logs.Count} logs.");
             return logs;
