@@ -99,17 +99,18 @@ namespace ZkSyncAgent.Services
         }
 
         // Push raw logs to school server for parsing
-        public async Task<SyncResult?> PushLogsAsync(List<ZkSyncAgent.Models.AttendanceLog> logs)
+        public async Task<SyncResult?> PushLogsAsync(List<ZkSyncAgent.Models.AttendanceLog> logs, string? fromDeviceIp = null)
         {
             // Sends the given punches to the server and returns its parsed reply. Unlike the other
-            // push methods, any failure here throws.
+            // push methods, any failure here throws. Without the address of the device they came
+            // from, they are sent as the first configured device's.
             SetupHeaders();
             var url = _configService.CurrentConfig.BackendUrl.TrimEnd('/') + "/api/v1/agent/sync-logs";
 
             try
             {
-                var deviceIp = "0.0.0.0"; // Fallback
-                if (_configService.CurrentConfig.Devices.Count > 0)
+                var deviceIp = fromDeviceIp ?? "0.0.0.0"; // Fallback
+                if (fromDeviceIp == null && _configService.CurrentConfig.Devices.Count > 0)
                 {
                     deviceIp = _configService.CurrentConfig.Devices[0].IpAddress;
                 }

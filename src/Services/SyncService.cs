@@ -17,7 +17,8 @@ namespace ZkSyncAgent.Services
 {
     /// <summary>
     /// Owns the sync timer and starts the command polling loop; device access goes through the
-    /// single shared ZkDeviceManager.
+    /// single shared ZkDeviceManager, except that the data sync opens a connection of its own to a
+    /// device the shared one is not connected to.
     /// </summary>
     public class SyncService : IDisposable
     {
@@ -376,25 +377,27 @@ namespace ZkSyncAgent.Services
 
                 foreach (var device in _configService.CurrentConfig.Devices)
                 {
-                    // Remembers whether the connection was already open. Only connections opened
-                    // in this iteration are closed again.
-                    bool wasConnected = _deviceManager.IsConnected;
+                    // Remembers whether the shared connection was already open to this device. Any
+                    // other device is read through a connection of its own, opened and closed in
+                    // this iteration, so the shared one stays as it was.
+                    bool wasConnected = _deviceManager.IsConnected && _deviceManager.ConnectedIp == device.IpAddress && _deviceManager.ConnectedPort == device.Port;
+                    var manager = wasConnected ? _deviceManager : new ZkDeviceManager();
                     bool connected = wasConnected;
                     if (!wasConnected)
                     {
-                        connected = _deviceManager.Connect(device.IpAddress, device.Port);
+                        connected = manager.Connect(device.IpAddress, device.Port);
                     }
                     
                     if(connected)
                     {
-                        var logs = _deviceManager.DownloadAttendanceLogs();
+                        var logs = manager.DownloadAttendanceLogs();
                         // Disconnects before the upload, so the device is not held open while logs
                         // go over the network.
-                        if (!wasConnected) _deviceManager.Disconnect();
+                        if (!wasConnected) manager.Disconnect();
 
                         if (logs.Count > 0)
                         {
-                            var result = await _agentClient.PushLogsAsync(logs);
+                            var result = await _agentClient.PushLogsAsync(logs, device.IpAddress);
                             // Only successful pushes are added to totalSynced and logged. A push
                             // that does not succeed produces no log line.
                             if (result.success)

@@ -28,6 +28,12 @@ namespace ZkSyncAgent.Services
         /// </summary>
         public dynamic ZkemClient => _zkem;
         public bool IsConnected => _isConnected;
+        /// <summary>
+        /// The address of the last Connect that succeeded, so callers can tell which device an
+        /// open connection is to.
+        /// </summary>
+        public string ConnectedIp { get; private set; } = "";
+        public int ConnectedPort { get; private set; }
 
         public ZkDeviceManager()
         {
@@ -53,6 +59,8 @@ namespace ZkSyncAgent.Services
                 
                 if (_isConnected)
                 {
+                    ConnectedIp = ip;
+                    ConnectedPort = port;
                     Console.WriteLine("Connection Successful!");
                     return true;
                 }

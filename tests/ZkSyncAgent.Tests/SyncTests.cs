@@ -7,9 +7,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using BackendStandIn;
 using Xunit;
+using zkemkeeper;
 using ZkSyncAgent.Models;
 using ZkSyncAgent.Services;
 
@@ -39,12 +42,17 @@ namespace ZkSyncAgent.Tests
         public void DataSyncPushesEachDevicesPunchesAfterTenSeconds()
         {
             Terminal();
-            var backend = StartBackend("{\"api_key\":\"agent-key\"," + OneDevice + "}");
-            Settings(autoSync: true, backendUrl: backend.Url);
+            File.WriteAllText("zkdevice-127.0.0.2-4370.json", JsonSerializer.Serialize(new TerminalMemory { Punches = { new TerminalPunch { EnrollNumber = "9", Time = new DateTime(2026, 12, 17, 10, 0, 0) } } }));
+            var backend = StartBackend("{\"api_key\":\"agent-key\"," + OneDevice.Replace("}]", "},{\"id\":2,\"name\":\"Hall\",\"ipAddress\":\"127.0.0.2\",\"port\":4370}]") + "}");
+            Settings(autoSync: true, backendUrl: backend.Url, devices: Device());
             var w = Open();
+            // The window's connection is open to the first device only.
+            w.Run(() => w.Field<DataGridView>("_gridDevices").Rows[0].Selected = true);
+            w.Click("Test Connection");
 
-            Eventually(() => w.LogLines.Any(l => l.EndsWith("Synced 3 logs for 127.0.0.1")), 25);
-            Assert.Equal(new[] { "1", "2", "1" }, backend.Data.GetProperty("received_logs").EnumerateArray().Select(l => l.GetProperty("user_id").GetString()));
+            Eventually(() => w.LogLines.Any(l => l.EndsWith("Synced 1 logs for 127.0.0.2")), 25);
+            Assert.Equal(new[] { ("1", "127.0.0.1"), ("2", "127.0.0.1"), ("1", "127.0.0.1"), ("9", "127.0.0.2") },
+                backend.Data.GetProperty("received_logs").EnumerateArray().Select(l => (l.GetProperty("user_id").GetString(), l.GetProperty("device_ip").GetString())));
         }
 
         [Fact]
