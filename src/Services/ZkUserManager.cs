@@ -119,7 +119,8 @@ namespace ZkSyncAgent.Services
              try
              {
                  axCZKEM1.EnableDevice(1, false);
-                 // CardNumber from UserInfo is not passed to this call.
+                 // The card number set here is written with the user record by the next call.
+                 axCZKEM1.SetStrCardNumber(user.CardNumber);
                  if (axCZKEM1.SSR_SetUserInfo(1, user.EnrollNumber, user.Name, user.Password, user.Privilege, user.Enabled))
                  {
                      axCZKEM1.RefreshData(1);

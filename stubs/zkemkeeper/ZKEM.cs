@@ -68,6 +68,7 @@ namespace zkemkeeper
         private List<TerminalPunch>? _punchCursor;
         private List<TerminalUser>? _userCursor;
         private TerminalUser? _lastUser;
+        private string _cardForNextUser = "";
 
         public bool Connect_Net(string ip, int port)
         {
@@ -217,15 +218,29 @@ namespace zkemkeeper
                 return m.Users.RemoveAll(u => u.EnrollNumber == enrollNumber) > 0;
             });
 
-        /// <summary>Writes the user, adding them when the terminal does not know them yet.</summary>
+        /// <summary>Holds the card number that the next SSR_SetUserInfo writes with its user.</summary>
+        public bool SetStrCardNumber(string cardNumber)
+        {
+            _cardForNextUser = cardNumber;
+            return true;
+        }
+
+        /// <summary>
+        /// Writes the user, adding them when the terminal does not know them yet, with the card
+        /// number set before it, or none.
+        /// </summary>
         public bool SSR_SetUserInfo(int machineNumber, string enrollNumber, string name, string password, int privilege, bool enabled)
-            => Change(m =>
+        {
+            var card = _cardForNextUser;
+            _cardForNextUser = "";
+            return Change(m =>
             {
                 var user = m.Users.FirstOrDefault(u => u.EnrollNumber == enrollNumber);
                 if (user == null) m.Users.Add(user = new TerminalUser { EnrollNumber = enrollNumber });
-                (user.Name, user.Password, user.Privilege, user.Enabled) = (name, password, privilege, enabled);
+                (user.Name, user.Password, user.Privilege, user.Enabled, user.CardNumber) = (name, password, privilege, enabled, card);
                 return true;
             });
+        }
 
         public bool GetUserTmpExStr(int machineNumber, string enrollNumber, int fingerIndex, out int flag, out string templateData, out int templateLength)
         {

@@ -164,7 +164,7 @@ namespace ZkSyncAgent.Tests
             });
             Eventually(() => w.LogLines.Any(l => l.EndsWith("User Anna updated successfully.")));
             var user = ReadTerminal().Users.Single();
-            Assert.Equal(("Anna", "77", 14, false), (user.Name, user.Password, user.Privilege, user.Enabled));
+            Assert.Equal(("Anna", "77", 14, false, "1001"), (user.Name, user.Password, user.Privilege, user.Enabled, user.CardNumber));
         }
 
         [Fact]
