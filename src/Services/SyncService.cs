@@ -1,8 +1,8 @@
 /*
  * Runs two background activities that share one device manager and the in-memory config: a
  * timer-driven data sync that visits each configured device, downloads its attendance logs and
- * pushes them through the agent client, and an endless five-second loop that fetches the device
- * list and pending commands from the cloud. Each command becomes a delegate over the device
+ * pushes them through the agent client, and a five-second loop, ended by Stop, that fetches the
+ * device list and pending commands from the cloud. Each command becomes a delegate over the device
  * manager. A helper runs it on the current connection or on a one-off connection to the first
  * configured device, and the outcome is reported back by command id. Log lines go through the UI
  * control's Invoke, so the logger always runs on that control's thread. Both activities begin only
@@ -37,6 +37,10 @@ namespace ZkSyncAgent.Services
         /// run is in progress returns at once instead of running a second pass.
         /// </summary>
         private bool _isSyncing = false;
+        /// <summary>
+        /// Cancelled by Stop, which ends the command polling loop that Start launched with it.
+        /// </summary>
+        private System.Threading.CancellationTokenSource? _pollingStop;
 
         public SyncService(AgentClient agentClient, ZkDeviceManager deviceManager, ConfigService configService, System.Windows.Forms.Control uiControl, Action<string> logger)
         {
@@ -67,7 +71,9 @@ namespace ZkSyncAgent.Services
             }, null, 10000, intervalMs); // First run after 10s, then every interval
 
             // Command Heartbeat Loop
-            _ = Task.Run(async () => await CommandHeartbeatLoop());
+            _pollingStop = new System.Threading.CancellationTokenSource();
+            var stopToken = _pollingStop.Token;
+            _ = Task.Run(async () => await CommandHeartbeatLoop(stopToken));
 
             // Integer division turns the interval back into whole minutes, so 900000 / 60000 logs
             // 15.
@@ -79,16 +85,17 @@ namespace ZkSyncAgent.Services
             // Setting the due time to Infinite halts further ticks but keeps the timer object.
             // Dispose still releases it.
             _timer?.Change(System.Threading.Timeout.Infinite, 0);
+            // Ends the command polling loop after its current round, so a later Start runs one loop.
+            _pollingStop?.Cancel();
             // Clears the guard so the first run after a later Start is not skipped.
             _isSyncing = false;
             _logger("Auto-Sync stopped.");
         }
 
-        private async Task CommandHeartbeatLoop()
+        private async Task CommandHeartbeatLoop(System.Threading.CancellationToken stopToken)
         {
-            // There is no exit condition, so polling continues for the life of the process once
-            // Start has launched it.
-            while (true)
+            // Polling continues until Stop cancels the token that Start launched this loop with.
+            while (!stopToken.IsCancellationRequested)
             {
                 try
                 {

@@ -108,6 +108,21 @@ namespace ZkSyncAgent.Tests
         }
 
         [Fact]
+        public void SavingSettingsWithAutoSyncOffEndsCommandPolling()
+        {
+            var backend = StartBackend("{\"api_key\":\"agent-key\"}");
+            Settings(autoSync: true, backendUrl: backend.Url);
+            var w = Open();
+
+            w.Run(() => w.Field<CheckBox>("_chkAutoSync").Checked = false);
+            w.Click("Save Settings", wait: false);
+            w.Answer("Saved", DialogResult.OK);
+            BackendServer.Save("backend.json", "{\"api_key\":\"agent-key\"," + Commands("voice_test") + "}");
+            Thread.Sleep(7000);
+            Assert.Empty(Results(backend));
+        }
+
+        [Fact]
         public async Task PushedPunchesCarryTheirModesAndTheFirstDevice()
         {
             var backend = StartBackend("{\"api_key\":\"agent-key\"}");
