@@ -191,7 +191,8 @@ namespace ZkSyncAgent.Services
                                             // give count 6 and "Synced 6 templates to Cloud".
                                             if (count > 0)
                                             {
-                                                var uploadTask = _agentClient.UploadTemplatesAsync(_configService.CurrentConfig.DefaultDeviceIp, templates);
+                                                // Sent as the templates of the device they were read from.
+                                                var uploadTask = _agentClient.UploadTemplatesAsync(dev.ConnectedIp, templates);
                                                 // The delegate is synchronous, so the call blocks
                                                 // this heartbeat thread-pool thread until the upload
                                                 // finishes.
