@@ -320,9 +320,10 @@ namespace ZkSyncAgent
                 
                 // Set as active for background service
                 _deviceManager.Disconnect();
-                _deviceManager.Connect(ip, port);
-                // Enables the user buttons, then reads the user count on a background thread.
-                SetConnectionState(true);
+                bool active = _deviceManager.Connect(ip, port);
+                // Enables the user buttons when the shared manager connected, then reads the user
+                // count on a background thread.
+                SetConnectionState(active);
                 UpdateStats();
             }
             else
@@ -444,7 +445,8 @@ namespace ZkSyncAgent
         }
 
         /// <summary>
-        /// After confirmation, empties the store of attendance records.
+        /// After confirmation, empties the store of attendance records, then reloads the grid and
+        /// the stats from it.
         /// </summary>
         private void BtnClearHistory_Click(object sender, EventArgs e)
         {
@@ -452,6 +454,8 @@ namespace ZkSyncAgent
             {
                 var storage = new StorageService();
                 storage.ClearLogs();
+                LoadAttendanceHistory();
+                UpdateStats();
             }
         }
 
@@ -777,6 +781,8 @@ namespace ZkSyncAgent
         /// <summary>
         /// Copies and empties the buffer inside the lock, then uploads outside it, so Log never
         /// waits on the network call. With an empty buffer, batch stays null and nothing is sent.
+        /// A batch the backend did not take goes back to the front of the buffer for the next
+        /// flush.
         /// </summary>
         private async Task FlushLogsAsync()
         {
@@ -792,7 +798,8 @@ namespace ZkSyncAgent
 
             if (batch != null && batch.Count > 0)
             {
-                await _agentClient.PushSystemLogsAsync(batch);
+                if (!await _agentClient.PushSystemLogsAsync(batch))
+                    lock (_logBuffer) _logBuffer.InsertRange(0, batch);
             }
         }
 
@@ -805,7 +812,7 @@ namespace ZkSyncAgent
         {
             // Full date and time for the uploaded entry; the on-screen line shows only the time of
             // day.
-            var timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
             if (_lstLogs.InvokeRequired)
             {

@@ -11,7 +11,7 @@ namespace ZkSyncAgent
     {
         public static string ShowDialog(string text, string caption, string defaultValue = "")
         {
-            var prompt = new Form() 
+            using var prompt = new Form() 
             { 
                 Width = 400, 
                 Height = 180, 
@@ -37,7 +37,7 @@ namespace ZkSyncAgent
             prompt.AcceptButton = confirmation;
 
             // A cancelled dialog and an empty entry both yield an empty string, so callers cannot
-            // tell them apart.
+            // tell them apart. The dialog is disposed once the answer has been read.
             return prompt.ShowDialog() == DialogResult.OK ? textBox.Text : "";
         }
     }

@@ -116,15 +116,16 @@ namespace ZkSyncAgent.Services
                 }
 
                 // Each log becomes an entry whose timestamp uses 24-hour time with no zone, so a
-                // punch at 2:05:09 PM is sent with the time part 14:05:09. The status and
-                // verify_mode fields carry the punch's InOutMode and VerifyMode.
+                // punch at 2:05:09 PM is sent with the time part 14:05:09, in the Gregorian calendar
+                // and with colons whatever the machine's culture. The status and verify_mode
+                // fields carry the punch's InOutMode and VerifyMode.
                 var payload = new
                 {
                     device_ip = deviceIp,
                     logs = logs.ConvertAll(log => new
                     {
                         user_id = log.EnrollNumber,
-                        timestamp = log.Time.ToString("yyyy-MM-dd HH:mm:ss"),
+                        timestamp = log.Time.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                         status = log.InOutMode,
                         verify_mode = log.VerifyMode
                     })
@@ -233,7 +234,8 @@ namespace ZkSyncAgent.Services
                          // back as JsonElement instances rather than CLR strings or numbers, so
                          // callers must convert them.
                          var list = System.Text.Json.JsonSerializer.Deserialize<List<Dictionary<string, object>>>(jsonStr);
-                         return list;
+                         // Given user ids keep only those users' templates.
+                         return userIds == null ? list : list?.FindAll(t => t.TryGetValue("user_id", out var id) && userIds.Contains(id?.ToString() ?? ""));
                     }
                 }
             }

@@ -37,6 +37,7 @@ namespace ZkSyncAgent.Services
         /// run is in progress returns at once instead of running a second pass.
         /// </summary>
         private bool _isSyncing = false;
+        private readonly object _syncLock = new object();
         /// <summary>
         /// Cancelled by Stop, which ends the command polling loop that Start launched with it.
         /// </summary>
@@ -290,7 +291,11 @@ namespace ZkSyncAgent.Services
 
                                 if (action != null)
                                 {
-                                    string res = ExecuteCommandOnDevice(action);
+                                    string res;
+                                    // A command that throws is reported failed with the error,
+                                    // and the rest of the batch still runs.
+                                    try { res = ExecuteCommandOnDevice(action); }
+                                    catch (Exception ex) { res = "Failed: " + ex.Message; }
                                     // A result counts as failed when it tells of a failure
                                     // anywhere in its text, such as "Voice Test Failed" or
                                     // "Upload failed", or is one of the connection messages. Any
@@ -364,10 +369,13 @@ namespace ZkSyncAgent.Services
         /// </summary>
         private async Task ExecuteDataSyncAsync()
         {
-            // The check and the set are separate steps. The flag guards against re-entry from
-            // timer ticks and force_sync.
-            if (_isSyncing) return;
-            _isSyncing = true;
+            // The check and the set are one step under the lock. The flag guards against re-entry
+            // from timer ticks and force_sync.
+            lock (_syncLock)
+            {
+                if (_isSyncing) return;
+                _isSyncing = true;
+            }
 
             try
             {
