@@ -239,8 +239,8 @@ namespace ZkSyncAgent.Tests
         public void Dispose()
         {
             Field<Services.SyncService>("_syncService").Dispose();
-            // The command loop never ends: left a dead backend and no devices, it finds nothing
-            // more to save into the next test's folder.
+            // Dispose leaves the command loop running: left a dead backend and no devices, it
+            // finds nothing more to save into the next test's folder.
             var config = Field<Services.ConfigService>("_configService").CurrentConfig;
             config.BackendUrl = "http://127.0.0.1:9";
             config.Devices = new();
