@@ -26,19 +26,19 @@ namespace ZkSyncAgent.Services
         public List<UserInfo> GetAllUsers()
         {
             List<UserInfo> users = new List<UserInfo>();
-            dynamic axCZKEM1 = _deviceManager.ZkemClient;
+            dynamic zkem = _deviceManager.ZkemClient;
             
             // With no client, nothing is paused, and callers get the same empty list as from a
             // device with no users.
-            if (axCZKEM1 == null) return users;
+            if (zkem == null) return users;
 
             Console.WriteLine("Fetching users...");
 
             try
             {
-                axCZKEM1.EnableDevice(1, false);
-                axCZKEM1.ReadAllUserID(1);
-                axCZKEM1.ReadAllTemplate(1);
+                zkem.EnableDevice(1, false);
+                zkem.ReadAllUserID(1);
+                zkem.ReadAllTemplate(1);
 
                 string sdwEnrollNumber = "";
                 string sName = "";
@@ -48,7 +48,7 @@ namespace ZkSyncAgent.Services
 
                 // Each call fills the out values with the next user record and returns false once
                 // none remain, which ends the loop.
-                while (axCZKEM1.SSR_GetAllUserInfo(1, out sdwEnrollNumber, out sName, out sPassword, out iPrivilege, out bEnabled))
+                while (zkem.SSR_GetAllUserInfo(1, out sdwEnrollNumber, out sName, out sPassword, out iPrivilege, out bEnabled))
                 {
                     // Clean up name if needed (remove null terminators)
                     if (sName.Contains("\0")) sName = sName.Split('\0')[0];
@@ -56,7 +56,7 @@ namespace ZkSyncAgent.Services
                     string sCardNo = "";
                     // The card number is read straight after each record, so it belongs to the
                     // user just returned.
-                    axCZKEM1.GetStrCardNumber(out sCardNo);
+                    zkem.GetStrCardNumber(out sCardNo);
 
                     users.Add(new UserInfo
                     {
@@ -78,25 +78,25 @@ namespace ZkSyncAgent.Services
             }
             finally
             {
-                axCZKEM1.EnableDevice(1, true);
+                zkem.EnableDevice(1, true);
             }
             return users;
         }
 
         public bool DeleteUser(string enrollNumber)
         {
-            dynamic axCZKEM1 = _deviceManager.ZkemClient;
-            if (axCZKEM1 == null) return false;
+            dynamic zkem = _deviceManager.ZkemClient;
+            if (zkem == null) return false;
             
             try 
             {
-                axCZKEM1.EnableDevice(1, false);
+                zkem.EnableDevice(1, false);
                 // If the delete fails, the refresh is skipped and the method falls through to
                 // return false.
-                if (axCZKEM1.SSR_DeleteEnrollData(1, enrollNumber, 12))
+                if (zkem.SSR_DeleteEnrollData(1, enrollNumber, 12))
                 {
                     // The refresh runs before the finally block re-enables the device.
-                    axCZKEM1.RefreshData(1);
+                    zkem.RefreshData(1);
                     return true;
                 }
             }
@@ -106,24 +106,24 @@ namespace ZkSyncAgent.Services
             }
             finally
             {
-                axCZKEM1.EnableDevice(1, true);
+                zkem.EnableDevice(1, true);
             }
             return false;
         }
 
         public bool SetUserInfo(UserInfo user)
         {
-             dynamic axCZKEM1 = _deviceManager.ZkemClient;
-             if (axCZKEM1 == null) return false;
+             dynamic zkem = _deviceManager.ZkemClient;
+             if (zkem == null) return false;
 
              try
              {
-                 axCZKEM1.EnableDevice(1, false);
+                 zkem.EnableDevice(1, false);
                  // The card number set here is written with the user record by the next call.
-                 axCZKEM1.SetStrCardNumber(user.CardNumber);
-                 if (axCZKEM1.SSR_SetUserInfo(1, user.EnrollNumber, user.Name, user.Password, user.Privilege, user.Enabled))
+                 zkem.SetStrCardNumber(user.CardNumber);
+                 if (zkem.SSR_SetUserInfo(1, user.EnrollNumber, user.Name, user.Password, user.Privilege, user.Enabled))
                  {
-                     axCZKEM1.RefreshData(1);
+                     zkem.RefreshData(1);
                      return true;
                  }
              }
@@ -134,7 +134,7 @@ namespace ZkSyncAgent.Services
              }
              finally
              {
-                 axCZKEM1.EnableDevice(1, true);
+                 zkem.EnableDevice(1, true);
              }
              return false;
         }
