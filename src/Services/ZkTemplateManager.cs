@@ -21,14 +21,13 @@ namespace ZkSyncAgent.Services
             // failed read.
             if (_deviceManager.ZkemClient == null) return string.Empty;
 
-            dynamic obj = _deviceManager.ZkemClient;
             string tmpData = "";
             int tmpLength = 0;
             int flag = 1;
 
             // ZKEM method signature:
             // GetUserTmpExStr(int iMachineNumber, string sUserID, int iFingerIndex, out int iFlag, out string sTmpData, out int iTmpLength)
-            if (obj.GetUserTmpExStr(1, enrollNumber, fingerIndex, out flag, out tmpData, out tmpLength))
+            if (_deviceManager.ZkemClient.GetUserTmpExStr(1, enrollNumber, fingerIndex, out flag, out tmpData, out tmpLength))
             {
                 return tmpData;
             }
@@ -39,10 +38,8 @@ namespace ZkSyncAgent.Services
         // --- SET (Upload) ---
         public bool SetFingerprintTemplate(string enrollNumber, int fingerIndex, string tmpData)
         {
-            dynamic obj = _deviceManager.ZkemClient;
-
             // SetUserTmpExStr(int iMachineNumber, string sUserID, int iFingerIndex, int iFlag, string sTmpData)
-            if (obj.SetUserTmpExStr(1, enrollNumber, fingerIndex, 1, tmpData))
+            if (_deviceManager.ZkemClient.SetUserTmpExStr(1, enrollNumber, fingerIndex, 1, tmpData))
             {
                 return true;
             }
