@@ -340,7 +340,7 @@ namespace ZkSyncAgent
         /// Adds a bordered, coloured panel with a title and a large centred value to the group, and
         /// returns the value label so the caller can update the figure later.
         /// </summary>
-        private System.Windows.Forms.Label CreateCard(GroupBox parent, string title, string value, int x, int y, System.Drawing.Color bg)
+        private Label CreateCard(GroupBox parent, string title, string value, int x, int y, System.Drawing.Color bg)
         {
             var panel = new Panel { Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(180, 120), BackColor = bg, BorderStyle = BorderStyle.FixedSingle };
             var lblTitle = new Label { Text = title, Location = new System.Drawing.Point(10, 10), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 10F) };
@@ -693,7 +693,7 @@ namespace ZkSyncAgent
         private void GridUsers_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0) return;
-            var user = _gridUsers.Rows[e.RowIndex].DataBoundItem as ZkSyncAgent.Models.UserInfo;
+            var user = _gridUsers.Rows[e.RowIndex].DataBoundItem as UserInfo;
             if (user == null) return;
 
             using (var form = new EditUserForm(user))

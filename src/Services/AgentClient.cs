@@ -99,7 +99,7 @@ namespace ZkSyncAgent.Services
         }
 
         // Push raw logs to school server for parsing
-        public async Task<SyncResult?> PushLogsAsync(List<ZkSyncAgent.Models.AttendanceLog> logs, string? fromDeviceIp = null)
+        public async Task<SyncResult?> PushLogsAsync(List<AttendanceLog> logs, string? fromDeviceIp = null)
         {
             // Sends the given punches to the server and returns its parsed reply. Unlike the other
             // push methods, any failure here throws. Without the address of the device they came
@@ -161,7 +161,7 @@ namespace ZkSyncAgent.Services
             catch { return false; }
         }
 
-        public async Task<bool> PushUsersAsync(List<ZkSyncAgent.Models.UserInfo> users)
+        public async Task<bool> PushUsersAsync(List<UserInfo> users)
         {
             SetupHeaders();
             var url = _configService.CurrentConfig.BackendUrl.TrimEnd('/') + "/api/v1/agent/sync-users";
