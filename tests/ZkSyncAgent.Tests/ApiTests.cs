@@ -1,5 +1,5 @@
 /*
- * The local API (shared/JOBS.md 11), served by the window's ApiServer on AgentPort.
+ * The local API, served by the window's ApiServer on AgentPort.
  */
 using System.Net;
 using System.Net.Http;

@@ -1,7 +1,6 @@
 /*
- * The services under the jobs: the terminal's clock (shared/JOBS.md 14), the punch store's
- * duplicate rules and unreadable file, the log download when the SDK throws, and user calls with
- * no terminal connected.
+ * The services under the jobs: the terminal's clock, the punch store's duplicate rules and
+ * unreadable file, the log download when the SDK throws, and user calls with no terminal connected.
  */
 using System;
 using System.Collections.Generic;

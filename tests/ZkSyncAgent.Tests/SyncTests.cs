@@ -1,6 +1,6 @@
 /*
- * Sync with the backend (shared/JOBS.md 12-14): the window's SyncService and AgentClient against
- * the backend stand-in on loopback, with the terminal stand-in.
+ * Sync with the backend: the window's SyncService and AgentClient against the backend stand-in on
+ * loopback, with the terminal stand-in.
  */
 using System;
 using System.Collections.Generic;

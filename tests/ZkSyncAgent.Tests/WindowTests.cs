@@ -1,6 +1,6 @@
 /*
- * The window's jobs (shared/JOBS.md 1-10), driven through MainForm as Program.Main starts it, with
- * the terminal stand-in and, where the job needs it, the backend stand-in.
+ * The window's jobs, driven through MainForm as Program.Main starts it, with the terminal stand-in
+ * and, where the job needs it, the backend stand-in.
  */
 using System;
 using System.Collections.Generic;
